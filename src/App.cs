@@ -32,6 +32,8 @@ namespace CalviNo {
     DateTime watchAt;
     Border border;
     string hotNote = "";
+    // Set while code rebuilds 録るもの, so that restoring the region item does not reopen the picker.
+    bool refilling;
 
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     static extern bool SetProcessDpiAwarenessContext(IntPtr v);
@@ -123,7 +125,7 @@ namespace CalviNo {
       what.SelectedIndexChanged += delegate {
         // Choosing the last item opens the region picker. Testing skips it because the picker is
         // interactive.
-        if (what.SelectedIndex == what.Items.Count - 1 && !Testing) PickRegion();
+        if (what.SelectedIndex == what.Items.Count - 1 && !Testing && !refilling) PickRegion();
         Info();
       };
       foreach (Control c in new Control[] { quality, fps, split })
@@ -210,7 +212,7 @@ namespace CalviNo {
       // If the pick is cancelled or smaller than 16×16 and no earlier region exists, this falls
       // back to item 0. That keeps the list from sitting on the unpicked "範囲を選ぶ…" entry.
       int old = region.Width > 0 ? what.Items.Count - 1 : 0;
-      FillWhat(); what.SelectedIndex = region.Width > 0 ? what.Items.Count - 1 : old;
+      refilling = true; FillWhat(); what.SelectedIndex = region.Width > 0 ? what.Items.Count - 1 : old; refilling = false;
     }
 
     void PickDir() {
@@ -293,7 +295,8 @@ namespace CalviNo {
     }
 
     void Ended() {
-      tick.Stop();
+      // One last Tick after the timer stops brings the meters back to zero.
+      tick.Stop(); Tick();
       tray.Visible = false;
       if (border != null) { border.Close(); border = null; }
       go.Text = "● 録画開始"; go.BackColor = Accent; go.Enabled = true;
@@ -355,6 +358,8 @@ namespace CalviNo {
       if (!RegisterHotKey(Handle, 3, 2 | 1, 0x4D)) used.Add("Ctrl+Alt+M");
       hotNote = used.Count > 0 ? "\nほかのアプリが使っているキー: " + string.Join("・", used) + "（ボタンで操作してください）"
         : "\nCtrl+Alt+R 開始/停止・Ctrl+Alt+P 一時停止・Ctrl+Alt+M マイク";
+      // The handle comes after the constructor's Info(), so the line is redrawn with the hint.
+      Info();
     }
     protected override void OnHandleDestroyed(EventArgs e) {
       for (int i = 1; i <= 3; i++) UnregisterHotKey(Handle, i);
@@ -373,7 +378,7 @@ namespace CalviNo {
     void DisplayChangedHook() {
       SystemEvents.DisplaySettingsChanged += delegate {
         // 録画中はさわらない。画面を付け外ししても変えてほしくない
-        try { BeginInvoke(new Action(() => { if ((rec == null || !rec.Running)) { int keep = what.SelectedIndex; FillWhat(); if (keep < what.Items.Count) what.SelectedIndex = keep; Info(); } })); } catch (Exception) { }
+        try { BeginInvoke(new Action(() => { if ((rec == null || !rec.Running)) { int keep = what.SelectedIndex; refilling = true; FillWhat(); if (keep < what.Items.Count) what.SelectedIndex = keep; refilling = false; Info(); } })); } catch (Exception) { }
       };
     }
 
