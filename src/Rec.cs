@@ -164,7 +164,7 @@ namespace CalviNo {
           TimeSpan t = Elapsed;
           if (stopAsked || StopMin > 0 && t.TotalMinutes >= StopMin) break;
           if (SplitMin > 0 && (t - partStart).TotalMinutes >= SplitMin) { EndPart(t); NewPart(t); }
-          if (ff.HasExited) throw new IOException("ffmpeg が終了しました");
+          if (ff.HasExited) throw new IOException();
           // Frames follow the clock, not the speed of the grabs: a late grab writes the last frame
           // again, so the video keeps real time.
           long want = (long)((t - partStart).TotalSeconds * Fps) + 1;
