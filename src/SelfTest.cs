@@ -117,7 +117,8 @@ namespace CalviNo {
       string streams = got.Count == 1 ? Tool("ffprobe", "-v error -show_entries stream=codec_type -of csv=p=0 \"" + got[0] + "\"") : "";
       Check("録画: 保存しました", a.status.Text.StartsWith("保存しました"), a.status.Text);
       Check("録画: mp4 に映像と音", streams.Contains("video") && streams.Contains("audio"), got.Count + " files " + streams);
-      Check("録画: パソコンの音が入る", got.Count == 1 && Loudest(got[0], 1, 3) > -30, got.Count == 1 ? Loudest(got[0], 1, 3) : 0);
+      double loud = got.Count == 1 ? Loudest(got[0], 1, 3) : -91;
+      Check("録画: パソコンの音が入る", loud > -30, loud);
 
       a.stopBox.Text = "abc";
       before = Files(dir);
@@ -143,8 +144,9 @@ namespace CalviNo {
       double len = got.Count == 1 ? Seconds(got[0]) : -1;
       Check("一時停止: 止めた分は時間にもファイルにも入らない", Math.Abs(a.rec.Elapsed.TotalSeconds - 4) < 0.6 && Math.Abs(len - 4) < 0.7,
             a.rec.Elapsed + " / " + len + "s");
-      Check("マイク: 入れている間は聞こえ、切ると無音", got.Count == 1 && Loudest(got[0], 0.5, 1.8) > -30 && Loudest(got[0], 2.5, len) < -60,
-            got.Count == 1 ? Loudest(got[0], 0.5, 1.8) + " / " + Loudest(got[0], 2.5, len) : "no file");
+      loud = got.Count == 1 ? Loudest(got[0], 0.5, 1.8) : -91;
+      double muted = got.Count == 1 ? Loudest(got[0], 2.5, len) : 0;
+      Check("マイク: 入れている間は聞こえ、切ると無音", loud > -30 && muted < -60, loud + " / " + muted + " (" + got.Count + " files)");
 
       a.what.SelectedIndex = 0; a.quality.SelectedIndex = 0; a.fps.SelectedIndex = 2; a.split.SelectedIndex = 3;
       a.sysChk.Checked = false; a.micChk.Checked = true; a.shrink.Checked = false; a.hideChk.Checked = false; a.stopBox.Text = "1:30";
@@ -163,7 +165,8 @@ namespace CalviNo {
       Pump(2, () => false);
       a.Close();
       got = New(dir, before);
-      Check("閉じる: 録画中に閉じても保存される", got.Count == 1 && Seconds(got[0]) > 1.5, got.Count == 1 ? Seconds(got[0]) + "s" : got.Count + " files");
+      len = got.Count == 1 ? Seconds(got[0]) : -1;
+      Check("閉じる: 録画中に閉じても保存される", len > 1.5, len + "s, " + got.Count + " files");
 
       string crashDir = Path.Combine(dir, "crash");
       Directory.CreateDirectory(crashDir);
@@ -183,14 +186,16 @@ namespace CalviNo {
       string played = got.Count == 1 ? Tool("ffmpeg", "-v error -i \"" + got[0] + "\" -f null -").Trim() : "";
       len = got.Count == 1 ? Seconds(got[0]) : -1;
       Check("落ちても: 残ったファイルが最後まで再生でき、約6秒", played == "" && Math.Abs(len - 6) < 1.5, got.Count + " files, " + len + "s " + played);
-      Check("落ちても: 途中で切れたファイルも再生できる", File.Exists(cut) && Seconds(cut) > 1, File.Exists(cut) ? Seconds(cut) + "s" : "no file");
+      len = File.Exists(cut) ? Seconds(cut) : -1;
+      Check("落ちても: 途中で切れたファイルも再生できる", len > 1, len + "s");
 
       Pump(180, () => !longRec.Running);
       got = Files(longDir);
       got.Sort();
       Check("自動で止める: 2分で止まる", !longRec.Running && Math.Abs(longRec.Elapsed.TotalSeconds - 120) < 1, longRec.Elapsed + " " + longRec.Error);
-      Check("区切る: 1分ごとに2つのファイル", got.Count == 2 && longRec.Part == 2 && Math.Abs(Seconds(got[0]) - 60) < 1 && Math.Abs(Seconds(got[1]) - 60) < 1,
-            got.Count + " files " + string.Join(" ", got.ConvertAll(f => Seconds(f) + "s")));
+      List<double> lens = got.ConvertAll(Seconds);
+      Check("区切る: 1分ごとに2つのファイル", got.Count == 2 && longRec.Part == 2 && Math.Abs(lens[0] - 60) < 1 && Math.Abs(lens[1] - 60) < 1,
+            got.Count + " files " + string.Join("s ", lens) + "s");
 
       Console.WriteLine(passed + " passed, " + failed + " failed");
       return failed;
