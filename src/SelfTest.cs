@@ -75,6 +75,34 @@ namespace CalviNo {
     // Waits until App's Ended has run: Toggle() disables 録画開始 while saving, and Ended enables it.
     static void Saved(App a) { Pump(30, () => a.go.Enabled && !a.rec.Running); }
 
+    // Chooses 範囲を選ぶ… as a user does, with the picker on as outside tests. The first picker that
+    // opens is dragged across drag, or closed as Esc does when drag is empty; any picker after it is
+    // closed too, and after three the picker is turned off so that a run with that fault still ends.
+    // Returns how many pickers opened.
+    static int Pick(App a, Rectangle drag) {
+      int opened = 0;
+      Form seen = null;
+      System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 200 };
+      t.Tick += delegate {
+        Form p = null;
+        foreach (Form f in Application.OpenForms) if (f is Picker && f.Visible && f != seen) p = f;
+        if (p == null) return;
+        seen = p;
+        if (++opened >= 3) App.Testing = true;
+        if (opened > 1 || drag.IsEmpty) { p.Close(); return; }
+        MethodInfo down = typeof(Picker).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic);
+        MethodInfo up = typeof(Picker).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic);
+        down.Invoke(p, new object[] { new MouseEventArgs(MouseButtons.Left, 1, drag.Left, drag.Top, 0) });
+        up.Invoke(p, new object[] { new MouseEventArgs(MouseButtons.Left, 1, drag.Right, drag.Bottom, 0) });
+      };
+      t.Start();
+      App.Testing = false;
+      a.what.SelectedIndex = a.what.Items.Count - 1;
+      App.Testing = true;
+      t.Dispose();
+      return opened;
+    }
+
     static App Open(string dir) {
       App a = new App();
       a.dirBox.Text = dir;
@@ -103,6 +131,16 @@ namespace CalviNo {
       string light = a.info.Text;
       a.quality.SelectedIndex = 2;
       Check("起動: 見積もりが画質で変わる", light.Contains("1時間で約") && light != a.info.Text, light + " / " + a.info.Text);
+
+      // Region: the dragged area is chosen, and choosing the item again then pressing Esc keeps it;
+      // either way the picker opens once.
+      int first = Pick(a, new Rectangle(100, 100, 400, 300));
+      string picked = a.info.Text;
+      a.what.SelectedIndex = 0;
+      int again = Pick(a, Rectangle.Empty);
+      Check("範囲: ドラッグした範囲が選ばれ、選び直しを Esc でやめても残る", first == 1 && again == 1 && picked.StartsWith("400×300") &&
+            a.what.SelectedIndex == a.what.Items.Count - 1, first + " " + again + " " + a.what.SelectedIndex + " " + picked);
+      a.what.SelectedIndex = 0;
 
       // Recording: the PC's sound plays a tone, and the file gets the screen and that sound.
       a.fps.SelectedIndex = 0; a.sysChk.Checked = true; a.micChk.Checked = true; a.stopBox.Text = "";
