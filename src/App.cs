@@ -128,8 +128,8 @@ namespace CalviNo {
         if (what.SelectedIndex == what.Items.Count - 1 && !Testing && !refilling) PickRegion();
         Info();
       };
-      foreach (Control c in new Control[] { quality, fps, split })
-        ((ComboBox)c).SelectedIndexChanged += delegate { Info(); };
+      foreach (ComboBox c in new ComboBox[] { quality, fps, split })
+        c.SelectedIndexChanged += delegate { Info(); };
       sysChk.CheckedChanged += delegate { Info(); };
       micChk.CheckedChanged += delegate { Info(); };
       shrink.CheckedChanged += delegate { Info(); };
@@ -351,7 +351,7 @@ namespace CalviNo {
     protected override void OnHandleCreated(EventArgs e) {
       base.OnHandleCreated(e);
       if (Testing) return;
-      System.Collections.Generic.List<string> used = new System.Collections.Generic.List<string>();
+      List<string> used = new List<string>();
       // RegisterHotKey: Ctrl=2 / Alt=1 / R=0x52 / P=0x50 / M=0x4D
       if (!RegisterHotKey(Handle, 1, 2 | 1, 0x52)) used.Add("Ctrl+Alt+R");
       if (!RegisterHotKey(Handle, 2, 2 | 1, 0x50)) used.Add("Ctrl+Alt+P");
@@ -378,7 +378,7 @@ namespace CalviNo {
     void DisplayChangedHook() {
       SystemEvents.DisplaySettingsChanged += delegate {
         // 録画中はさわらない。画面を付け外ししても変えてほしくない
-        try { BeginInvoke(new Action(() => { if ((rec == null || !rec.Running)) { int keep = what.SelectedIndex; refilling = true; FillWhat(); if (keep < what.Items.Count) what.SelectedIndex = keep; refilling = false; Info(); } })); } catch (Exception) { }
+        try { BeginInvoke(new Action(() => { if (rec == null || !rec.Running) { int keep = what.SelectedIndex; refilling = true; FillWhat(); if (keep < what.Items.Count) what.SelectedIndex = keep; refilling = false; Info(); } })); } catch (Exception) { }
       };
     }
 
