@@ -108,7 +108,7 @@ namespace CalviNo {
       body.Controls.Add(Row(Lbl("画質"), quality, fps));
       body.Controls.Add(Row(Lbl(""), shrink));
       body.Controls.Add(Row(Lbl("保存先"), dirBox, Btn("変える", PickDir), openDir));
-      body.Controls.Add(Row(Lbl("区切る"), split, Lbl2("自動で止める"), stopBox, Lbl2("分")));
+      body.Controls.Add(Row(Lbl("区切る"), split, InlineLbl("自動で止める"), stopBox, InlineLbl("分")));
       body.Controls.Add(Row(Lbl(""), info));
       body.Controls.Add(Row(go, pause, micBtn));
       body.Controls.Add(Row(status));
@@ -146,11 +146,11 @@ namespace CalviNo {
       };
       tick.Tick += delegate { Tick(); };
       tray.DoubleClick += delegate { ShowMe(); };
-      var mm = new ContextMenuStrip();
-      mm.Items.Add("止める", null, delegate { if (rec != null && rec.Running) Toggle(); });
-      mm.Items.Add("一時停止・再開", null, delegate { DoPause(); });
-      mm.Items.Add("窓を出す", null, delegate { ShowMe(); });
-      tray.ContextMenuStrip = mm;
+      var menu = new ContextMenuStrip();
+      menu.Items.Add("止める", null, delegate { if (rec != null && rec.Running) Toggle(); });
+      menu.Items.Add("一時停止・再開", null, delegate { DoPause(); });
+      menu.Items.Add("窓を出す", null, delegate { ShowMe(); });
+      tray.ContextMenuStrip = menu;
 
       DisplayChangedHook();
       FormClosing += delegate(object o, FormClosingEventArgs e) {
@@ -169,7 +169,7 @@ namespace CalviNo {
     }
 
     static Label Lbl(string t) { return new Label { Text = t, Width = 70, Margin = new Padding(0, 7, 4, 0), ForeColor = Sub }; }
-    static Label Lbl2(string t) { return new Label { Text = t, AutoSize = true, Margin = new Padding(10, 7, 2, 0), ForeColor = Sub }; }
+    static Label InlineLbl(string t) { return new Label { Text = t, AutoSize = true, Margin = new Padding(10, 7, 2, 0), ForeColor = Sub }; }
     static Button Btn(string t, Action a) {
       Button b = new Button { Text = t, AutoSize = true, Height = 27 };
       b.Click += delegate { a(); }; return b;
@@ -444,9 +444,9 @@ namespace CalviNo {
         App ap = new App();
         ap.Shown += delegate {
           // The trim is delayed until after the window has been shown and laid out.
-          System.Windows.Forms.Timer tz = new System.Windows.Forms.Timer { Interval = 2500 };
-          tz.Tick += delegate { tz.Stop(); Trim(); };
-          tz.Start();
+          System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 2500 };
+          t.Tick += delegate { t.Stop(); Trim(); };
+          t.Start();
         };
         Application.Run(ap);
       }

@@ -33,9 +33,9 @@ namespace CalviNo {
                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } }) {
         p.ErrorDataReceived += (o, e) => { if (e.Data != null) lock (err) err.AppendLine(e.Data); };
         p.Start(); p.BeginErrorReadLine();
-        string o2 = p.StandardOutput.ReadToEnd();
+        string output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        lock (err) return o2 + err;
+        lock (err) return output + err;
       }
     }
 
