@@ -12,8 +12,8 @@ namespace CalviNo {
                                              "SolsavikTools", "screen-record.txt");
     public static bool Testing;
 
-    static readonly Color Bg = Color.FromArgb(255, 253, 248), Accent = Color.FromArgb(214, 92, 60),
-                         Sub = Color.FromArgb(110, 100, 90);
+    public static readonly Color Bg = Color.FromArgb(255, 253, 248), Accent = Color.FromArgb(214, 92, 60),
+                                Sub = Color.FromArgb(110, 100, 90);
 
     public readonly ComboBox what, quality, fps, split;
     public readonly CheckBox sysChk, micChk, shrink, hideChk;

@@ -13,7 +13,7 @@ namespace CalviNo {
       StartPosition = FormStartPosition.Manual;
       ShowInTaskbar = false;
       TopMost = true;
-      BackColor = Color.FromArgb(214, 92, 60);
+      BackColor = App.Accent;
       Rectangle outer = Rectangle.Inflate(area, W, W);
       Bounds = outer;
       // The window is shaped to the frame alone, so the area inside stays visible and clickable.

@@ -21,7 +21,7 @@ namespace CalviNo {
 
     protected override void OnPaint(PaintEventArgs e) {
       base.OnPaint(e);
-      using (SolidBrush b = new SolidBrush(Color.FromArgb(214, 92, 60)))
+      using (SolidBrush b = new SolidBrush(App.Accent))
         e.Graphics.FillRectangle(b, 0, 0, Width * value / 100, Height);
     }
   }
